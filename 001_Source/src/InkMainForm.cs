@@ -182,9 +182,9 @@ internal sealed partial class InkMainForm:Form{
                 save.Enabled=snapshot!=null&&snapshot.Samples.Count>0;
             }catch(Exception error){state.Text=error.Message;start.Enabled=pending==null;save.Enabled=false;}
         };
-        start.Click+=delegate(){try{pendingAt=DateTime.UtcNow;pending=InkAudioDiagnostic.Command(root,"start",null,pendingAt);refresh.Start();update();}catch(Exception error){state.Text=error.Message;}};
-        stop.Click+=delegate(){try{InkAudioDiagnostic.Snapshot snapshot=InkAudioDiagnostic.Read(root,DateTime.UtcNow);if(snapshot!=null)InkAudioDiagnostic.Command(root,"stop",snapshot.Id,DateTime.UtcNow);update();}catch(Exception error){state.Text=error.Message;}};
-        save.Click+=delegate(){using(SaveFileDialog chooser=new SaveFileDialog{Title="保存声音问题报告",FileName="INK-声音问题报告.json",Filter="问题报告|*.json"}){if(chooser.ShowDialog(dialog)!=DialogResult.OK)return;try{InkAudioDiagnostic.Export(root,chooser.FileName,DateTime.UtcNow);state.Text="报告已保存，可将这个文件发给开发者。内部记录正在清理。\n你另存的报告文件由你保留，INK 不会自动删除它。";}catch(Exception error){state.Text=error.Message;}}};
+        start.Click+=delegate{try{pendingAt=DateTime.UtcNow;pending=InkAudioDiagnostic.Command(root,"start",null,pendingAt);refresh.Start();update();}catch(Exception error){state.Text=error.Message;}};
+        stop.Click+=delegate{try{InkAudioDiagnostic.Snapshot snapshot=InkAudioDiagnostic.Read(root,DateTime.UtcNow);if(snapshot!=null)InkAudioDiagnostic.Command(root,"stop",snapshot.Id,DateTime.UtcNow);update();}catch(Exception error){state.Text=error.Message;}};
+        save.Click+=delegate{using(SaveFileDialog chooser=new SaveFileDialog{Title="保存声音问题报告",FileName="INK-声音问题报告.json",Filter="问题报告|*.json"}){if(chooser.ShowDialog(dialog)!=DialogResult.OK)return;try{InkAudioDiagnostic.Export(root,chooser.FileName,DateTime.UtcNow);state.Text="报告已保存，可将这个文件发给开发者。内部记录正在清理。\n你另存的报告文件由你保留，INK 不会自动删除它。";}catch(Exception error){state.Text=error.Message;}}};
         refresh.Tick+=delegate{update();};
         dialog.Shown+=delegate{update();refresh.Start();};
         dialog.FormClosed+=delegate{refresh.Stop();refresh.Dispose();};

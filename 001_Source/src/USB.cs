@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
 internal sealed class InkUsbConnection : IDisposable {
+    internal static class Status { internal const int Idle = 0, Connecting = 1, Ready = 2, NeedsRepair = 3; }
     private readonly InkUsbPeerWatch peer = new InkUsbPeerWatch();
     private Task<Snapshot> check;
     private Task<Preparation> preparationCheck;

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using PhysicalUsbConnection = InkUsbConnection;
 
 internal sealed partial class InkMainForm : Form
 {

@@ -292,9 +292,9 @@ internal sealed partial class InkMainForm : Form {
             Label heading = new Label { Text = "长期开发者权益已开通", Location = new Point(24, 22), Size = new Size(588, 32), Font = new Font(Font.FontFamily, 16, FontStyle.Bold), ForeColor = Yellow };
             Label body = new Label { Text = "本机已获得长期开发者权益，无需购买或输入激活码。\n包含头瞄全部视角、第三人称、八机位及高度调整。", Location = new Point(24, 76), Size = new Size(588, 66) };
             Label note = new Label { Text = "权益由服务器绑定本机；重新打开助手会自动联网核验。\n若手机仍提示未开通，请反馈问题，无需重新购买。", Location = new Point(24, 152), Size = new Size(588, 58), ForeColor = Muted };
-            InkButton understood = new InkButton { Text = "知道了", Location = new Point(480, 243), Size = new Size(132, 38), DialogResult = DialogResult.OK };
-            developerDialog.Controls.AddRange(new Control[] { heading, body, note, understood });
-            developerDialog.CancelButton = understood;
+            InkButton developerUnderstood = new InkButton { Text = "知道了", Location = new Point(480, 243), Size = new Size(132, 38), DialogResult = DialogResult.OK };
+            developerDialog.Controls.AddRange(new Control[] { heading, body, note, developerUnderstood });
+            developerDialog.CancelButton = developerUnderstood;
             ThemeDialog(developerDialog);
             return developerDialog;
         }
