@@ -1,0 +1,37 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+
+// Answers the modal dialogs a call opens on this thread: records each dialog's texts, then closes it
+// with the result that answer picks.
+internal static class Dialogs
+{
+    internal static T Answer<T>(Func<T> call, List<string> seen, Func<Form, DialogResult> answer)
+    {
+        var handled = new HashSet<Form>();
+        using (Timer timer = new Timer { Interval = 100 })
+        {
+            timer.Tick += delegate
+            {
+                foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Modal && !handled.Contains(f)).ToList())
+                {
+                    handled.Add(form);
+                    seen.Add(form.Text + "\n" + string.Join("\n", All(form).Select(c => c.Text)));
+                    form.DialogResult = answer(form);
+                }
+            };
+            timer.Start();
+            return call();
+        }
+    }
+
+    internal static IEnumerable<Control> All(Control parent)
+    {
+        foreach (Control child in parent.Controls)
+        {
+            yield return child;
+            foreach (Control inner in All(child)) yield return inner;
+        }
+    }
+}
