@@ -1,0 +1,85 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Xunit;
+
+public class UpdateFlowTests : IClassFixture<UpdateFlowTests.Service>
+{
+    public sealed class Service : IDisposable
+    {
+        internal readonly OnlineStubFixture Online = new OnlineStubFixture();
+        public void Dispose() { Online.Dispose(); }
+    }
+
+    private readonly OnlineStubFixture online;
+    public UpdateFlowTests(Service service) { online = service.Online; }
+
+    private static void Check(InkMainForm form)
+    {
+        form.SetOfferedUpdate(Task.Run(() => form.QueryPublicUpdate(CancellationToken.None)).Result.Update);
+    }
+
+    [Fact]
+    public void NewerPublishedVersionMustBeInstalledBeforeConnecting()
+    {
+        File.Copy(Path.Combine(online.Folder, "online-profile.json"), InkOnlineTrust.ProfilePath, true);
+        InkMainForm form;
+        try { form = new InkMainForm(null, false); }
+        finally { File.Delete(InkOnlineTrust.ProfilePath); }
+        using (form)
+        {
+            Assert.Equal(41, InkMainForm.DesktopSequence());
+            online.Stub.Publish(null, 0, null);
+            Check(form);
+            Assert.True(form.RequireCurrentVersion());
+            string file = Path.Combine(online.Folder, "INK-Setup-42.exe");
+            File.WriteAllBytes(file, new byte[1000]);
+            online.Stub.Publish(file, 42, "0.4.2");
+            Check(form);
+            Assert.True(form.UpdateRequired);
+            Assert.False(form.RequireCurrentVersion());
+            Form dialog = Application.OpenForms.Cast<Form>().Single(f => f.Text == "INK 更新");
+            Assert.Contains(Dialogs.All(dialog), c => c.Text == "确定更新");
+            dialog.Dispose();
+            online.Stub.Publish(null, 0, null);
+        }
+    }
+
+    [Fact]
+    public void WithoutProfileTheUpdateDialogSaysTheServiceIsNotConfigured()
+    {
+        using (InkMainForm form = new InkMainForm(null, false))
+        {
+            form.ShowOnlineUpdate();
+            Form dialog = Application.OpenForms.Cast<Form>().Single(f => f.Text == "INK 更新");
+            Assert.Contains(Dialogs.All(dialog), c => c.Text.StartsWith("更新服务尚未开通"));
+            dialog.Dispose();
+        }
+    }
+
+    [Fact]
+    public void NotesOfTheInstalledVersionAreShownOnceAfterAnUpgrade()
+    {
+        string state = Path.Combine(Paths.Root, "state", "release-notes");
+        if (Directory.Exists(state)) Directory.Delete(state, true);
+        InkUsageNotice.Save(Paths.Root, true);
+        InkReleaseNotes.RecordUpgrade(Paths.Root, InkOnlineClient.Product, "release", 40, 41, "0.4.1");
+        Assert.Equal(1, NotesShown());
+        Assert.Equal(0, NotesShown());
+    }
+
+    private static int NotesShown()
+    {
+        using (InkMainForm form = new InkMainForm(null, false))
+        {
+            form.Show();
+            for (int i = 0; i < 20; i++) { Application.DoEvents(); Thread.Sleep(50); }
+            Form[] notes = Application.OpenForms.Cast<Form>().Where(f => f.Text == "INK 已更新到 0.4.1").ToArray();
+            foreach (Form dialog in notes) dialog.Dispose();
+            return notes.Length;
+        }
+    }
+}
