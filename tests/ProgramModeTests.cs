@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Xunit;
 
@@ -40,5 +41,41 @@ public class ProgramModeTests
         string file = Path.Combine(TestFolder.Create(), "preview.png");
         Assert.Equal(0, Run("--preview", file));
         using (System.Drawing.Image image = System.Drawing.Image.FromFile(file)) Assert.True(image.Width > 1000);
+    }
+
+    [Fact]
+    public void SmokeStopsAtTheLicenceGateHereAndLogsIt()
+    {
+        Assert.Equal(22, Run("--smoke"));
+        Assert.Contains(File.ReadAllLines(Path.Combine(Paths.Logs, "assistant.log")), line => line.Contains("SMOKE_FAILED"));
+    }
+
+    [Fact]
+    public void WindowOpensOnTheGameLibrary()
+    {
+        using (InkMainForm form = new InkMainForm(null, true))
+        {
+            form.Show();
+            System.Windows.Forms.Application.DoEvents();
+            var library = (System.Windows.Forms.Panel)typeof(InkMainForm).GetField("libraryPage", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+            Assert.True(library.Visible);
+            Assert.Equal(3, library.Controls.OfType<InkButton>().Count(tile => tile.Visible && tile.Width > 200));
+        }
+    }
+
+    [Fact]
+    public void ClosingHidesTheWindowAndTheTrayExitQuits()
+    {
+        InkUsageNotice.Save(Paths.Root, true);
+        using (InkMainForm form = new InkMainForm(null, false))
+        {
+            form.Show();
+            form.Close();
+            Assert.False(form.IsDisposed || form.Visible);
+            var tray = (System.Windows.Forms.NotifyIcon)typeof(InkMainForm).GetField("tray", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+            tray.ContextMenuStrip.Items.Cast<System.Windows.Forms.ToolStripItem>().Single(item => item.Text == "退出 INK 电脑助手").PerformClick();
+            for (int i = 0; i < 200 && !form.IsDisposed; i++) { System.Windows.Forms.Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+            Assert.True(form.IsDisposed);
+        }
     }
 }
