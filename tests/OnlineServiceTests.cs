@@ -8,16 +8,10 @@ using System.Threading;
 using Ink.Security;
 using Xunit;
 
-public class OnlineServiceTests : IClassFixture<OnlineServiceTests.Service>
+public class OnlineServiceTests : IClassFixture<OnlineStubFixture>
 {
-    public sealed class Service : IDisposable
-    {
-        internal readonly OnlineStubFixture Online = new OnlineStubFixture();
-        public void Dispose() { Online.Dispose(); }
-    }
-
     private readonly OnlineStubFixture online;
-    public OnlineServiceTests(Service service) { online = service.Online; }
+    public OnlineServiceTests(OnlineStubFixture online) { this.online = online; }
 
     private string Publish(int sequence, int size)
     {

@@ -4,13 +4,13 @@ using System.Net;
 using System.Net.Sockets;
 
 // Starts the online stand-in on a free loopback port and trusts its certificate for this test process only.
-internal sealed class OnlineStubFixture : IDisposable
+public sealed class OnlineStubFixture : IDisposable
 {
     internal readonly InkOnlineStub Stub;
     internal readonly string Folder = TestFolder.Create();
     internal readonly int Port;
 
-    internal OnlineStubFixture()
+    public OnlineStubFixture()
     {
         TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start(); Port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();

@@ -6,16 +6,10 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
-public class UpdateFlowTests : IClassFixture<UpdateFlowTests.Service>
+public class UpdateFlowTests : IClassFixture<OnlineStubFixture>
 {
-    public sealed class Service : IDisposable
-    {
-        internal readonly OnlineStubFixture Online = new OnlineStubFixture();
-        public void Dispose() { Online.Dispose(); }
-    }
-
     private readonly OnlineStubFixture online;
-    public UpdateFlowTests(Service service) { online = service.Online; }
+    public UpdateFlowTests(OnlineStubFixture online) { this.online = online; }
 
     private static void Check(InkMainForm form)
     {
