@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -23,7 +22,7 @@ public class ConnectFlowTests
 
     private static void Wait(Task task)
     {
-        for (int i = 0; i < 600 && !task.IsCompleted; i++) { Application.DoEvents(); Thread.Sleep(20); }
+        Dialogs.Pump(12000, () => task.IsCompleted);
         task.GetAwaiter().GetResult();
     }
 
@@ -119,7 +118,7 @@ public class ConnectFlowTests
         Func<Form, DialogResult> never = dialog => { Dialogs.All(dialog).OfType<CheckBox>().Single().Checked = true; return DialogResult.OK; };
         for (int start = 0; start < 2; start++)
             using (InkMainForm form = new InkMainForm(null, false))
-                Dialogs.Answer(delegate { form.Show(); for (int i = 0; i < 20; i++) { Application.DoEvents(); Thread.Sleep(50); } return 0; }, seen, never);
+                Dialogs.Answer(delegate { form.Show(); Dialogs.Pump(1000); return 0; }, seen, never);
         Assert.Single(seen, text => text.StartsWith("INK 使用声明"));
         Assert.True(InkUsageNotice.Suppressed(Paths.Root));
     }

@@ -26,6 +26,12 @@ internal static class Dialogs
         }
     }
 
+    // Runs this thread's message loop for up to the given time, or until done.
+    internal static void Pump(int milliseconds, Func<bool> done = null)
+    {
+        for (int waited = 0; waited < milliseconds && (done == null || !done()); waited += 20) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+    }
+
     internal static IEnumerable<Control> All(Control parent)
     {
         foreach (Control child in parent.Controls)

@@ -74,7 +74,7 @@ public class ProgramModeTests
             Assert.False(form.IsDisposed || form.Visible);
             var tray = (System.Windows.Forms.NotifyIcon)typeof(InkMainForm).GetField("tray", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
             tray.ContextMenuStrip.Items.Cast<System.Windows.Forms.ToolStripItem>().Single(item => item.Text == "退出 INK 电脑助手").PerformClick();
-            for (int i = 0; i < 200 && !form.IsDisposed; i++) { System.Windows.Forms.Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+            Dialogs.Pump(4000, () => form.IsDisposed);
             Assert.True(form.IsDisposed);
         }
     }

@@ -70,7 +70,7 @@ public class UpdateFlowTests : IClassFixture<OnlineStubFixture>
         using (InkMainForm form = new InkMainForm(null, false))
         {
             form.Show();
-            for (int i = 0; i < 20; i++) { Application.DoEvents(); Thread.Sleep(50); }
+            Dialogs.Pump(1000);
             Form[] notes = Application.OpenForms.Cast<Form>().Where(f => f.Text == "INK 已更新到 0.4.1").ToArray();
             foreach (Form dialog in notes) dialog.Dispose();
             return notes.Length;

@@ -112,10 +112,11 @@ internal sealed partial class InkMainForm : Form
         if (!releaseNotesStarted || releaseNotesQueued || releaseNotesStorageUnavailable || preview || exiting || (releaseNotesDialog != null && !releaseNotesDialog.IsDisposed)) return;
         string channel = ManifestText("channel"), version = ManifestText("version");
         if (channel == null || version == null) return;
-        string key = channel + ":" + DesktopSequence();
+        int sequence = DesktopSequence();
+        string key = channel + ":" + sequence;
         if (notesRequestKey == key) return;
-        InkReleaseNote note = InkReleaseNotes.Bundled(Paths.Root, InkOnlineClient.Product, channel, DesktopSequence(), version)
-            ?? InkReleaseNotes.Cached(Paths.Root, InkOnlineClient.Product, channel, DesktopSequence(), version, ManifestText("installerSha256") ?? "");
+        InkReleaseNote note = InkReleaseNotes.Bundled(Paths.Root, InkOnlineClient.Product, channel, sequence, version)
+            ?? InkReleaseNotes.Cached(Paths.Root, InkOnlineClient.Product, channel, sequence, version, ManifestText("installerSha256") ?? "");
         notesRequestKey = key;
         if (note == null || !InkReleaseNotes.Pending(Paths.Root, note)) return;
         if (!InkReleaseNotes.CanRecord(Paths.Root, note)) { releaseNotesStorageUnavailable = true; return; }
