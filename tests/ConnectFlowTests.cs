@@ -32,12 +32,14 @@ public class ConnectFlowTests
     }
 
     // Runs the test with Steam pointing at an empty library, so FH6 is not found.
-    private static void WithoutFh6(Action test)
+    private static void WithoutFh6(Action test) { WithSteam(TestFolder.Create(), test); }
+
+    private static void WithSteam(string steam, Action test)
     {
         using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Valve\Steam"))
         {
             object previous = key.GetValue("SteamPath");
-            key.SetValue("SteamPath", TestFolder.Create());
+            key.SetValue("SteamPath", steam);
             InkConnectionGame.ForgetSelection();
             InkUsageNotice.Save(Paths.Root, true);
             try { test(); }
@@ -72,6 +74,28 @@ public class ConnectFlowTests
                 Assert.Equal("还没找到这台电脑上的 FH6", problem.Title);
                 Assert.Equal("choose", problem.Action);
                 Assert.Equal("problem", Field("page").GetValue(form));
+            }
+        });
+    }
+
+    [Fact]
+    public void WithTwoCopiesTheGameStepTakesTheOneChosenInGameSetup()
+    {
+        string steam = TestFolder.Create(), first = GameSetupTests.Library(TestFolder.Create(), "1"), second = GameSetupTests.Library(TestFolder.Create(), "2");
+        Directory.CreateDirectory(Path.Combine(steam, "steamapps"));
+        File.WriteAllText(Path.Combine(steam, "steamapps", "libraryfolders.vdf"), "\"libraryfolders\"\n{\n\t\"0\"\n\t{\n\t\t\"path\"\t\t\"" + first + "\"\n\t}\n\t\"1\"\n\t{\n\t\t\"path\"\t\t\"" + second + "\"\n\t}\n}\n");
+        string chosen = Path.Combine(second, "steamapps", "common", "Forza Horizon 6", "forzahorizon6.exe"), record = Path.Combine(Paths.Root, "state\\camera-install.json");
+        WithSteam(steam, delegate
+        {
+            using (InkMainForm form = new InkMainForm(null, false))
+            {
+                File.Delete(record);
+                Wait(Start(form, "StartModeTarget", false, false, false, false));
+                Assert.Equal("当前游戏与之前选择不同", ((InkConnectionProblem)Field("problem").GetValue(form)).Title);
+                File.WriteAllText(record, "{\"schema\": 1, \"game\": \"" + chosen.Replace("\\", "\\\\") + "\", \"status\": \"installed\"}");
+                Wait(Start(form, "StartModeTarget", false, false, false, false));
+                File.Delete(record);
+                Assert.Contains("目标：" + chosen + "\n", ((InkConnectionProblem)Field("problem").GetValue(form)).Details);
             }
         });
     }

@@ -6,7 +6,7 @@ using Xunit;
 
 public class GameSetupTests
 {
-    private static string Library(string root, string build)
+    internal static string Library(string root, string build)
     {
         Directory.CreateDirectory(Path.Combine(root, "steamapps", "common", "Forza Horizon 6"));
         File.WriteAllText(Path.Combine(root, "steamapps", "appmanifest_4242.acf"), "\"AppState\"\n{\n\t\"appid\"\t\t\"4242\"\n\t\"installdir\"\t\t\"Forza Horizon 6\"\n\t\"buildid\"\t\t\"" + build + "\"\n}\n");

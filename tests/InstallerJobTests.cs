@@ -35,6 +35,7 @@ public class InstallerJobTests
         }
         Assert.Equal(File.ReadAllBytes(typeof(InkMainForm).Assembly.Location), File.ReadAllBytes(Path.Combine(staging, "INK.exe")));
         Assert.Equal(File.ReadAllBytes(typeof(Maintenance).Assembly.Location), File.ReadAllBytes(Path.Combine(staging, "maintenance", "INK-Maintenance.exe")));
+        Assert.Equal(File.ReadAllBytes(Path.Combine(Paths.Root, "scripts", "uninstall_camera.ps1")), File.ReadAllBytes(Path.Combine(staging, "scripts", "uninstall_camera.ps1")));
         Assert.Contains("仅用于卸载", Assert.Throws<InvalidDataException>(() => DesktopRelease.Incoming()).Message);
     }
 

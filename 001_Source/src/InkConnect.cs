@@ -5,6 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 internal sealed partial class InkMainForm : Form
@@ -146,6 +147,13 @@ internal static class InkConnectionGame
 
     internal static void ForgetSelection() { selected = null; }
 
+    // The copy last chosen in game setup, as setup_game.ps1 records it in state\camera-install.json.
+    private static string SetupChoice()
+    {
+        try { return Convert.ToString(new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(Paths.Root, "state\\camera-install.json")))["game"]); }
+        catch { return null; }
+    }
+
     internal static bool Prepare(Action<string> detail, bool drone)
     {
         List<string> games = Discover();
@@ -154,8 +162,9 @@ internal static class InkConnectionGame
         if (selected == null)
         {
             if (games.Count == 0) throw new InkGameCheckException("GAME_NOT_FOUND", "forzahorizon6.exe", 0, "没有在 Steam 游戏库或微软商店中找到 FH6。");
-            if (games.Count > 1) throw new InkGameCheckException("GAME_SELECTION_CHANGED", string.Join("；", games), 0, "找到多份 FH6，请在游戏接入中选择这次要使用的一份。");
-            selected = games[0];
+            string chosen = games.Count == 1 ? games[0] : SetupChoice();
+            selected = games.FirstOrDefault(x => string.Equals(x, chosen, StringComparison.OrdinalIgnoreCase));
+            if (selected == null) throw new InkGameCheckException("GAME_SELECTION_CHANGED", string.Join("；", games), 0, "找到多份 FH6，请在游戏接入中选择这次要使用的一份。");
         }
         Process[] running = Process.GetProcessesByName("forzahorizon6");
         try
