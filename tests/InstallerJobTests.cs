@@ -37,6 +37,8 @@ public class InstallerJobTests
         Assert.Equal(File.ReadAllBytes(typeof(Maintenance).Assembly.Location), File.ReadAllBytes(Path.Combine(staging, "maintenance", "INK-Maintenance.exe")));
         Assert.Equal(File.ReadAllBytes(Path.Combine(Paths.Root, "scripts", "uninstall_camera.ps1")), File.ReadAllBytes(Path.Combine(staging, "scripts", "uninstall_camera.ps1")));
         Assert.Contains("仅用于卸载", Assert.Throws<InvalidDataException>(() => DesktopRelease.Incoming()).Message);
+        Assert.Contains("安装载荷 SHA256：" + hash, setup::InstallReport.Build(new IOException("test")));
+        Assert.Contains("安装载荷 SHA256：无", InstallReport.Build(new IOException("test")));
     }
 
     [Fact]

@@ -60,6 +60,11 @@ public class ProgramModeTests
             var library = (System.Windows.Forms.Panel)typeof(InkMainForm).GetField("libraryPage", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
             Assert.True(library.Visible);
             Assert.Equal(3, library.Controls.OfType<InkButton>().Count(tile => tile.Visible && tile.Width > 200));
+            foreach (string name in new[] { "purchaseLink", "usageNoticeLink" })
+            {
+                var entry = (System.Windows.Forms.Control)typeof(InkMainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+                Assert.Same(entry, form.GetChildAtPoint(new System.Drawing.Point(entry.Left + entry.Width / 2, entry.Top + entry.Height / 2), System.Windows.Forms.GetChildAtPointSkip.Invisible));
+            }
         }
     }
 

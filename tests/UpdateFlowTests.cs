@@ -1,3 +1,4 @@
+extern alias setup;
 using System;
 using System.IO;
 using System.Linq;
@@ -60,7 +61,7 @@ public class UpdateFlowTests : IClassFixture<OnlineStubFixture>
         string state = Path.Combine(Paths.Root, "state", "release-notes");
         if (Directory.Exists(state)) Directory.Delete(state, true);
         InkUsageNotice.Save(Paths.Root, true);
-        InkReleaseNotes.RecordUpgrade(Paths.Root, InkOnlineClient.Product, "release", 40, 41, "0.4.1");
+        setup::InkReleaseNotes.RecordUpgrade(Paths.Root, InkOnlineClient.Product, "release", 40, 41, "0.4.1");
         Assert.Equal(1, NotesShown());
         Assert.Equal(0, NotesShown());
     }
@@ -72,7 +73,11 @@ public class UpdateFlowTests : IClassFixture<OnlineStubFixture>
             form.Show();
             Dialogs.Pump(1000);
             Form[] notes = Application.OpenForms.Cast<Form>().Where(f => f.Text == "INK 已更新到 0.4.1").ToArray();
-            foreach (Form dialog in notes) dialog.Dispose();
+            foreach (Form dialog in notes)
+            {
+                Dialogs.All(dialog).OfType<InkButton>().Single(button => button.Text == "知道了").PerformClick();
+                Assert.True(dialog.IsDisposed);
+            }
             return notes.Length;
         }
     }

@@ -67,7 +67,7 @@ internal sealed partial class InkMainForm : Form
 
     private void BuildPurchaseEntry()
     {
-        ButtonAt(purchaseLink, "购买高级权益", 28, 602, 170, 38, delegate { OpenPurchase(); return Task.FromResult(0); });
+        ButtonAt(purchaseLink, "购买高级权益", 20, 440, 152, 38, delegate { OpenPurchase(); return Task.FromResult(0); });
         purchaseLink.ForeColor = Yellow;
         purchaseLink.AccessibleDescription = "选择购买通道，获取 iOS 激活码";
     }
@@ -81,7 +81,7 @@ internal sealed partial class InkMainForm : Form
 
     private void BuildUsageNoticeEntry()
     {
-        usageNoticeLink.Text = "使用声明"; usageNoticeLink.AutoSize = true; usageNoticeLink.Location = new Point(28, 650);
+        usageNoticeLink.Text = "使用声明"; usageNoticeLink.AutoSize = true; usageNoticeLink.Location = new Point(28, 488);
         usageNoticeLink.LinkColor = Muted; usageNoticeLink.ActiveLinkColor = Yellow; usageNoticeLink.AccessibleName = "查看使用声明";
         usageNoticeLink.LinkClicked += delegate { ShowUsageNotice(false); };
         Controls.Add(usageNoticeLink);

@@ -20,7 +20,8 @@ internal static class InstallReport {
         text.AppendLine("时间：" + DateTimeOffset.Now.ToString("o"));
         text.AppendLine("系统：" + Environment.OSVersion.VersionString + "；64 位进程：" + Environment.Is64BitProcess);
         text.AppendLine("启动文件：" + Application.ExecutablePath);
-        text.AppendLine("安装载荷 SHA256：48B3292F03F351B5B127BCB0FF3ED3BD2C1277C63F50F00E6D433BA5555BC472");
+        using (Stream hash = typeof(InstallReport).Assembly.GetManifestResourceStream("ink-package.sha256"))
+            text.AppendLine("安装载荷 SHA256：" + (hash == null ? "无（此文件仅用于卸载，不含安装载荷）" : new StreamReader(hash).ReadToEnd().Trim()));
         text.AppendLine("错误类型：" + error.GetType().Name + "；HResult：0x" + error.HResult.ToString("X8"));
         text.AppendLine("错误：" + error.Message);
         if (!string.IsNullOrEmpty(error.StackTrace)) text.AppendLine("安装调用位置：" + error.StackTrace);

@@ -1,2 +1,3 @@
-// What the installer does with the incoming package, decided by DesktopRelease.Compare and Plan.
-internal enum UpdateAction { NewInstall, Upgrade, KeepNewer, AlreadyInstalled, Repair, Migrate }
+// What the installer does with the incoming package, decided by DesktopRelease.Compare and Plan;
+// Relayed: a copy outside the INK folder installs it (InstallerHandoff.RelayIfInside).
+internal enum UpdateAction { NewInstall, Upgrade, KeepNewer, AlreadyInstalled, Repair, Migrate, Relayed }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Net.NetworkInformation;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -41,6 +42,9 @@ internal sealed partial class InkMainForm : Form
 
     private async void WatchOnlineUpdates()
     {
+        // A check that failed offline is retried once the network is back.
+        NetworkAvailabilityChangedEventHandler networkBack = delegate (object sender, NetworkAvailabilityEventArgs e) { if (e.IsAvailable) updateWake?.TrySetResult(true); };
+        NetworkChange.NetworkAvailabilityChanged += networkBack;
         try
         {
             while (!onlineLifetime.IsCancellationRequested)
@@ -59,6 +63,7 @@ internal sealed partial class InkMainForm : Form
             }
         }
         catch (OperationCanceledException) { }
+        finally { NetworkChange.NetworkAvailabilityChanged -= networkBack; }
     }
 
     // Shows the required-update dialog once while the window is usable.
@@ -125,6 +130,7 @@ internal sealed partial class InkMainForm : Form
             Form dialog = Dialog("INK 已更新到 " + note.Version, 620, 420);
             RichTextBox content = new RichTextBox { Location = new Point(24, 20), Size = new Size(572, 320), ReadOnly = true, BorderStyle = BorderStyle.None, BackColor = Card, ForeColor = ForeColor, Text = "本次更新（" + note.Date + "）\n\n" + note.Text };
             InkButton close = new InkButton { Text = "知道了", Location = new Point(446, 360), Size = new Size(150, 40), DialogResult = DialogResult.OK };
+            close.Click += delegate { dialog.Close(); };
             dialog.Controls.AddRange(new Control[] { content, close }); dialog.AcceptButton = close; dialog.CancelButton = close;
             dialog.FormClosed += delegate { releaseNotesDialog = null; };
             ThemeDialog(dialog);

@@ -46,7 +46,7 @@ internal static class Installer {
         string target = InstallPaths.ResolveDirectory(Maintenance.FindExisting(fallback, shortcut), true);
         string executable = Path.Combine(target, "INK.exe");
         if (waitPid != 0) InstallerHandoff.WaitExact(waitPid, waitTicks, executable, null, 45000);
-        if (InstallerHandoff.RelayIfInside(target)) return UpdateAction.AlreadyInstalled;
+        if (InstallerHandoff.RelayIfInside(target)) return UpdateAction.Relayed;
         InstallGameGuard.CheckStopped();
         UpdateAction action = DesktopRelease.Plan(target);
         InstallReport.Note("安装方式：" + action);
@@ -58,10 +58,12 @@ internal static class Installer {
         using (StreamReader reader = new StreamReader(self.GetManifestResourceStream("ink-package.sha256"))) hash = reader.ReadToEnd().Trim();
         using (Stream package = self.GetManifestResourceStream("ink-package.zip")) Package.Extract(package, staging, hash);
         if (action == UpdateAction.NewInstall || action == UpdateAction.Migrate) Maintenance.OfferRestore(parent, staging);
+        DesktopRelease installed = action == UpdateAction.Upgrade ? LegacyInstallation.ReadInstalled(target) : null;
         Maintenance.ReplaceFiles(parent, target, staging, delegate {
             Maintenance.Register(target, shortcut);
             InkShellLink.Write(shortcut, PhysicalFile(executable));
         }, action == UpdateAction.Migrate);
+        if (installed != null) InkReleaseNotes.RecordUpgrade(target, incoming.Product, incoming.Channel, installed.Sequence, incoming.Sequence, incoming.Version);
         DesktopCleanup.AfterSuccess(target, shortcut);
         Process.Start(new ProcessStartInfo(executable) { UseShellExecute = false, WorkingDirectory = target }).Dispose();
         return action;
