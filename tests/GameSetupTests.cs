@@ -71,4 +71,12 @@ public class GameSetupTests
         Assert.Contains("[GAME_SELECTION_CHANGED]", Assert.Throws<IOException>(() => StoreGame.Select(new[] { a }, b.FullName)).Message);
         Assert.Contains("[GAME_NOT_FOUND]", Assert.Throws<IOException>(() => StoreGame.Select(new StoreInstallation[0], null)).Message);
     }
+
+    [Fact]
+    public void FileIdentityReadsTheWindowsFileInformationLayout()
+    {
+        Type info = typeof(StoreGame).GetNestedType("FileInformation", System.Reflection.BindingFlags.NonPublic);
+        Assert.Equal(52, System.Runtime.InteropServices.Marshal.SizeOf(info));
+        Assert.Equal(28, (int)System.Runtime.InteropServices.Marshal.OffsetOf(info, "Volume"));
+    }
 }

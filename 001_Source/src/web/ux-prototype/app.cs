@@ -157,7 +157,7 @@ internal sealed partial class InkMainForm : System.Windows.Forms.Form
         menu.Items.Add("退出 INK 电脑助手", null, async delegate { await Exit(null); });
         tray.ContextMenuStrip = menu;
         tray.DoubleClick += delegate { ShowMe(); };
-        FormClosing += delegate(object sender, FormClosingEventArgs e) { if (!quit && !preview) { e.Cancel = true; Hide(); } };
+        FormClosing += delegate(object sender, FormClosingEventArgs e) { if (!quit && !preview && e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; Hide(); } };
         FormClosed += delegate { tray.Visible = false; tray.Dispose(); hints.Dispose(); };
         FormClosed += delegate { onlineLifetime.Cancel(); };
         timer.Interval = 1500;

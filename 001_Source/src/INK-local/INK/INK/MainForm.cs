@@ -240,7 +240,7 @@ internal sealed partial class InkMainForm : Form
 
         internal void DialogClosing(object s, FormClosingEventArgs e)
         {
-            if (owner.UpdateRequired && !owner.quit && !owner.onlineLifetime.IsCancellationRequested) e.Cancel = true;
+            if (owner.UpdateRequired && !owner.quit && !owner.onlineLifetime.IsCancellationRequested && e.CloseReason == CloseReason.UserClosing) e.Cancel = true;
         }
 
         internal void DialogClosed(object s, FormClosedEventArgs e)
