@@ -32,6 +32,14 @@ internal static class Dialogs
         for (int waited = 0; waited < milliseconds && (done == null || !done()); waited += 20) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
     }
 
+    // Raises the form's closing event for the given reason, as Windows does, and says whether it was cancelled.
+    internal static bool ClosingCancelled(Form form, CloseReason reason)
+    {
+        var closing = new FormClosingEventArgs(reason, false);
+        typeof(Form).GetMethod("OnFormClosing", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(form, new object[] { closing });
+        return closing.Cancel;
+    }
+
     internal static IEnumerable<Control> All(Control parent)
     {
         foreach (Control child in parent.Controls)

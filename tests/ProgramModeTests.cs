@@ -75,9 +75,7 @@ public class ProgramModeTests
         using (InkMainForm form = new InkMainForm(null, false))
         {
             form.Show();
-            var shutdown = new System.Windows.Forms.FormClosingEventArgs(System.Windows.Forms.CloseReason.WindowsShutDown, false);
-            typeof(System.Windows.Forms.Form).GetMethod("OnFormClosing", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { shutdown });
-            Assert.False(shutdown.Cancel);
+            Assert.False(Dialogs.ClosingCancelled(form, System.Windows.Forms.CloseReason.WindowsShutDown));
             form.Close();
             Assert.False(form.IsDisposed || form.Visible);
             var tray = (System.Windows.Forms.NotifyIcon)typeof(InkMainForm).GetField("tray", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);

@@ -38,9 +38,7 @@ public class UpdateFlowTests : IClassFixture<OnlineStubFixture>
             Assert.False(form.RequireCurrentVersion());
             Form dialog = Application.OpenForms.Cast<Form>().Single(f => f.Text == "INK 更新");
             Assert.Contains(Dialogs.All(dialog), c => c.Text == "确定更新");
-            var shutdown = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
-            typeof(Form).GetMethod("OnFormClosing", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(dialog, new object[] { shutdown });
-            Assert.False(shutdown.Cancel);
+            Assert.False(Dialogs.ClosingCancelled(dialog, CloseReason.WindowsShutDown));
             dialog.Dispose();
             online.Stub.Publish(null, 0, null);
         }
