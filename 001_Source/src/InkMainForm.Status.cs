@@ -134,7 +134,7 @@ internal sealed partial class InkMainForm : Form {
         RefreshUsbStatus();
         if (busy || connectionFlow.Active || polling || preview || exiting) return;
         if (!requested || problem != null || page == "question") return;
-        if (UsbSelected && usbConnection.State == 3) {
+        if (UsbSelected && usbConnection.State == InkUsbConnection.Status.NeedsRepair) {
             string message = "[" + (usbConnection.LostCode ?? "USB_DISCONNECTED") + "] " + usbConnection.LostReason;
             polling = true;
             try {
@@ -175,10 +175,10 @@ internal sealed partial class InkMainForm : Form {
             usbConnection.Refresh();
             streaming = count > 0 && !manualPair && usbConnection.PhoneVideoReady;
         }
-        if (UsbSelected && usbConnection.State != 2) {
+        if (UsbSelected && usbConnection.State != InkUsbConnection.Status.Ready) {
             page = "phone";
-            SetStatus(usbConnection.State == 3 ? "USB 连接需检查" : "等待手机 USB 接通", Yellow);
-            detail.Text = usbConnection.State == 3 ? usbConnection.LostReason : UsbInstructions;
+            SetStatus(usbConnection.State == InkUsbConnection.Status.NeedsRepair ? "USB 连接需检查" : "等待手机 USB 接通", Yellow);
+            detail.Text = usbConnection.State == InkUsbConnection.Status.NeedsRepair ? usbConnection.LostReason : UsbInstructions;
             paired.Text = count > 0 ? "已保存的配对保留；USB通道仍在等待。" : "USB接通后再按提示完成配对。";
             network.Text = "本轮仅使用 USB 数据线。";
             UpdateControls();

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using PhysicalUsbConnection = InkUsbConnection;
 
 internal sealed partial class InkMainForm : Form
 {
@@ -21,7 +20,7 @@ internal sealed partial class InkMainForm : Form
     }
 
     private bool UsbSelected { get { return usbTransportChoice.SelectedIndex == 1; } }
-    private string CurrentUsbAddress { get { return usbConnection.State == PhysicalUsbConnection.Status.Ready && !usbConnection.CheckDelayed ? usbConnection.Address : ""; } }
+    private string CurrentUsbAddress { get { return usbConnection.State == InkUsbConnection.Status.Ready && !usbConnection.CheckDelayed ? usbConnection.Address : ""; } }
     private string UsbInstructions { get { return "手机开启个人热点的 USB 连接，保持数据线连接。\n" + (CurrentUsbAddress.Length > 0 ? "手机 INK 首页点 USB，填写电脑 USB 地址：" + CurrentUsbAddress : "尚未确认当前 USB 地址，请先完成电脑 USB 连接准备。") + "\n连接后按手机提示开始取景。"; } }
 
     private void BuildUsbControls()
@@ -71,9 +70,9 @@ internal sealed partial class InkMainForm : Form
         usbTransportChoice.Enabled = !busy && !connectionFlow.Active && !requested && !exiting;
         if (!UsbSelected)
             usbTransportStatus.Text = "沿用原局域网画质设置";
-        else if (usbConnection.State == PhysicalUsbConnection.Status.Ready)
+        else if (usbConnection.State == InkUsbConnection.Status.Ready)
             usbTransportStatus.Text = usbConnection.CheckDelayed ? "USB 状态待确认" : usbConnection.PhoneClosed ? "手机已退出 · 等待重新取景":usbConnection.PhoneVideoReady ? "USB 手机取景已连接" : usbConnection.PhoneConfirmed ? "USB 手机已响应 · 正在准备" : usbConnection.PhoneObservation != null ? "USB 手机状态待确认" : "电脑 USB 已准备 · 等待手机";
-        else usbTransportStatus.Text = usbConnection.State == PhysicalUsbConnection.Status.Connecting ? "正在准备 USB 网络" : usbConnection.State == PhysicalUsbConnection.Status.NeedsRepair ? "USB连接需检查 · 请重连" : "USB摄影 · 首测1440p / 150";
+        else usbTransportStatus.Text = usbConnection.State == InkUsbConnection.Status.Connecting ? "正在准备 USB 网络" : usbConnection.State == InkUsbConnection.Status.NeedsRepair ? "USB连接需检查 · 请重连" : "USB摄影 · 首测1440p / 150";
     }
 
     private void MoveTo(Control child, Control parent, int x, int y, int w, int h) { parent.Controls.Add(child); child.SetBounds(x, y, w, h); }
@@ -220,7 +219,7 @@ internal sealed partial class InkMainForm : Form
         if(page == "welcome") connect.Text = "连接手机"; bool usb = game && UsbSelected && page != "access";
         string usbAddress = CurrentUsbAddress;
         network.Visible = usb; copyUsbAddress.Visible = usb; copyUsbAddress.Enabled = usbAddress.Length > 0; copyUsbAddress.Text = "复制地址";
-        if (usb) network.Text = usbAddress.Length > 0 ? "电脑 USB 地址：" + usbAddress : usbConnection.CheckDelayed ? "USB 地址待确认，请稍候" : usbConnection.State == PhysicalUsbConnection.Status.NeedsRepair ? "USB 已断开或地址已变化，请重新连接" : "尚未获取 USB 地址";
+        if (usb) network.Text = usbAddress.Length > 0 ? "电脑 USB 地址：" + usbAddress : usbConnection.CheckDelayed ? "USB 地址待确认，请稍候" : usbConnection.State == InkUsbConnection.Status.NeedsRepair ? "USB 已断开或地址已变化，请重新连接" : "尚未获取 USB 地址";
         status.Parent.Height = usb ? 299 : 277;
         detail.Height = usb ? 78 : 94;
         network.SetBounds(24, 149, 610, 30);

@@ -38,7 +38,7 @@ internal sealed class InkUsbConnection : IDisposable {
     internal bool PhoneConfirmed { get => peer.Confirmed; }
     internal bool PhoneClosed { get => peer.Closed; }
     internal bool PhoneVideoReady {
-        get => State == 2 && !CheckDelayed && peer.VideoReady;
+        get => State == Status.Ready && !CheckDelayed && peer.VideoReady;
     }
     internal InkJointConnection.Observation PhoneObservation { get => peer.Observation; }
     internal bool SessionPresent { get; private set; }
@@ -213,14 +213,14 @@ internal sealed class InkUsbConnection : IDisposable {
         Stop();
         if (check != null && !check.IsCompleted || preparationCheck != null && !preparationCheck.IsCompleted) throw new IOException("[USB_SYSTEM_UNRESPONSIVE] 上一轮 Windows USB 检查仍未返回，请重启电脑后再连接。");
         Selected = Detect();
-        State = 1;
+        State = Status.Connecting;
         SaveSelection(root);
     }
 
     internal async Task PrepareAsync(string root, Action<string> progress, Func<bool> cancelled) {
         Stop();
         if (check != null && !check.IsCompleted || preparationCheck != null && !preparationCheck.IsCompleted) throw new IOException("[USB_SYSTEM_UNRESPONSIVE] 上一次 Windows USB 检查仍未返回。请重启电脑后再连接，INK 不会继续叠加检查或重置驱动。");
-        State = 1;
+        State = Status.Connecting;
         int current = generation;
         double deadline = Clock() + PreparationWaitSeconds;
         try {
@@ -320,17 +320,17 @@ internal sealed class InkUsbConnection : IDisposable {
         peer.Begin(UtcClock(), Clock());
         CheckDelayed = false;
         SessionPresent = false;
-        State = 2;
+        State = Status.Ready;
     }
     private void Lost(string code, string reason) {
-        if (State != 2) return;
-        State = 3;
+        if (State != Status.Ready) return;
+        State = Status.NeedsRepair;
         LostCode = code;
         LostReason = reason;
         Log.Write("USB_NETWORK_LOST local=" + Address + " reason=" + code + " " + reason);
     }
     internal void Refresh() {
-        if (State != 2) return;
+        if (State != Status.Ready) return;
         double now = Clock();
         DateTime utcNow = UtcClock();
         if (check != null) {
@@ -374,7 +374,7 @@ internal sealed class InkUsbConnection : IDisposable {
         }
         peer.Observe(null, utcNow, now, false);
         if (peer.Failure != null) Lost("USB_SESSION_UNRESPONSIVE", peer.Failure);
-        else if (State == 2 && check == null && now >= nextCheck) StartCheck(now);
+        else if (State == Status.Ready && check == null && now >= nextCheck) StartCheck(now);
     }
     private void StartCheck(double now) {
         Link selected = Selected;
@@ -387,7 +387,7 @@ internal sealed class InkUsbConnection : IDisposable {
     }
     internal bool SessionMatches(IPEndPoint local, IPEndPoint remote) { return Selected != null && local.Address.Equals(Selected.Local) && remote.Address.Equals(Selected.Phone); }
     internal void ObserveSessions(IEnumerable<TcpConnectionInformation> rows) {
-        if (State != 2) return;
+        if (State != Status.Ready) return;
         SessionPresent = false;
         foreach (TcpConnectionInformation row in rows.Where(x => x.LocalEndPoint.Port == 48010 && x.State == TcpState.Established)) {
             if (!SessionMatches(row.LocalEndPoint, row.RemoteEndPoint)) throw new IOException("[USB_SERVICE_ROUTE] 手机会话没有使用指定 USB 地址，已停止本轮连接。");
@@ -398,7 +398,7 @@ internal sealed class InkUsbConnection : IDisposable {
     }
     public void Stop() {
         generation++;
-        State = 0;
+        State = Status.Idle;
         Selected = null;
         ConnectedOnce = false;
         LostReason = null;
