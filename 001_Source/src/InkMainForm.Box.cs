@@ -126,7 +126,7 @@ internal sealed partial class InkMainForm : Form {
         if (preview) { boxSummary.Text = "\u5728\u7535\u8111\u9009\u4e24\u6863\uff0c\u624b\u673a\u626b\u7801\u540e\u8fdb\u5165 VR\u3002"; return; }
         boxStatus = null;
         if (requested && boxMode) {
-            using (System.Diagnostics.Process process = Engine.FindExact(Paths.Python)) {
+            using (System.Diagnostics.Process process = Engine.FindExact(Paths.Bridge)) {
                 if (process != null) { boxStatus = InkBoxControls.Read(Paths.Root, process.Id, System.DateTime.UtcNow); }
             }
         }

@@ -1,12 +1,11 @@
 using System;
-using System.Drawing.Drawing2D;
 
 internal static class Paths
 {
     public static readonly string Root=System.AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
     public static readonly string Project=Root;
     public static string Host{get{return System.IO.Path.Combine(Root,"hook\\fh6-light-host.exe");}}
-    public static readonly string Python=System.IO.Path.Combine(Root,"bridge\\INKBridge.exe");
+    public static readonly string Bridge=System.IO.Path.Combine(Root,"bridge\\INKBridge.exe");
     public static readonly string PowerShell=System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),"WindowsPowerShell\\v1.0\\powershell.exe");
     public static readonly string Stable=System.IO.Path.Combine(Root,"rollback\\sunshine.exe");
     public static readonly string OldHost=System.IO.Path.Combine(Root,"legacy\\fh6-light-host.exe");

@@ -317,7 +317,7 @@ internal static class PortableRuntime {
         string wanted=BridgeStartupArguments(headTracking,boxMode,acMode,usbAddress,droneMode,ets2Mode);
         if(boxMode)using(Ink.Security.WindowsDeviceIdentity dev=Ink.Security.WindowsDeviceIdentity.Load(Path.Combine(LicensedRuntime.StateDirectory,"device")))
             wanted+=" --box-access-device "+dev.DeviceId;
-        Process bridge=Engine.FindExact(Paths.Python);
+        Process bridge=Engine.FindExact(Paths.Bridge);
         bool portReady=IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(x=>x.Port==9000);
         if(bridge!=null)
         {
@@ -333,7 +333,7 @@ internal static class PortableRuntime {
         }
         if(portReady)throw new Exception("姿态端口9000被其他版本占用。请先退出旧助手与旧桥接；未强行关闭任何程序。");
         HeadState=-1;HeadHealth=-1;Interlocked.Exchange(ref HeadHealthTick,0);
-        Process started=Engine.Start(Paths.Python,wanted,Path.GetDirectoryName(Paths.Python),"bridge");
+        Process started=Engine.Start(Paths.Bridge,wanted,Path.GetDirectoryName(Paths.Bridge),"bridge");
         for(int i=0;i<40;i++)
         {
             if(started.HasExited)throw new Exception("姿态桥接启动失败，请查看诊断。");
@@ -358,7 +358,7 @@ internal static class PortableRuntime {
     {
         string path=Path.Combine(Paths.Root,"state","box-mode-status.json");
         Stopwatch wait=Stopwatch.StartNew();
-        using(Process bridge=Engine.FindExact(Paths.Python))
+        using(Process bridge=Engine.FindExact(Paths.Bridge))
         {
             if(bridge==null)throw new IOException("VR 连接尚未启动，请重新连接。");
             while(wait.ElapsedMilliseconds<15000)
@@ -395,7 +395,7 @@ internal static class PortableRuntime {
                 dynamic rule=policy.Rules[names[i]];
                 int expectedProtocol=i==0?6:17;
                 if((int)rule.Protocol!=expectedProtocol)return false;
-                if(!RuleMatches((bool)rule.Enabled,(int)rule.Action,(int)rule.Direction,(int)rule.Protocol,(int)rule.Profiles,(string)rule.ApplicationName,(string)rule.LocalPorts,(string)rule.RemoteAddresses,i==2?Paths.Python:Paths.Stream,ports[i]))return false;
+                if(!RuleMatches((bool)rule.Enabled,(int)rule.Action,(int)rule.Direction,(int)rule.Protocol,(int)rule.Profiles,(string)rule.ApplicationName,(string)rule.LocalPorts,(string)rule.RemoteAddresses,i==2?Paths.Bridge:Paths.Stream,ports[i]))return false;
             }
             return true;
         }
@@ -653,7 +653,7 @@ internal static class PortableRuntime {
 
     internal static int Preflight()
     {
-        string[] missing=new[]{Paths.Python,Paths.Host,Paths.Stream,Paths.PowerShell,
+        string[] missing=new[]{Paths.Bridge,Paths.Host,Paths.Stream,Paths.PowerShell,
             Path.Combine(Paths.Root,"scripts\\assistant_allow_lan.ps1"),Path.Combine(Paths.Root,"scripts\\setup_game.ps1"),
             Path.Combine(Paths.Root,"scripts\\stop_conflicting_stream.ps1"),Path.Combine(Paths.Root,"scripts\\find_connection_conflicts.ps1"),
             Path.Combine(Paths.Root,"scripts\\remove_ink_lan.ps1")}.Where(p=>!File.Exists(p)).ToArray();
