@@ -36,6 +36,6 @@ static class InkGpuCompatibility
 
     internal static string Arguments(bool enabled)
     {
-        return "system_tray=false" + (enabled ? " nvenc_realtime_hags=disabled" : "");
+        return PortableRuntime.StreamStartupArguments + (enabled ? " nvenc_realtime_hags=disabled" : "");
     }
 }

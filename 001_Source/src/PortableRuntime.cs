@@ -584,71 +584,71 @@ internal static class PortableRuntime {
 
     internal static string BuildConnectionReport()
     {
-        StringBuilder v1=new StringBuilder();
-        v1.AppendLine("INK 连接检查（本机检查与已收到的手机观察；未收到的环节明确列出）");
-        v1.AppendLine("UTC: "+DateTime.UtcNow.ToString("o"));
-        v1.AppendLine("助手产品版本: 0.4.1");
-        v1.AppendLine("助手文件版本: "+FileVersionInfo.GetVersionInfo(Application.ExecutablePath).FileVersion);
-        AppendDesktopIdentity(v1);
-        v1.AppendLine("GPU 调度与捕获观察（仅当前助手收到的服务日志，无显存趋势采样）：");
+        StringBuilder report=new StringBuilder();
+        report.AppendLine("INK 连接检查（本机检查与已收到的手机观察；未收到的环节明确列出）");
+        report.AppendLine("UTC: "+DateTime.UtcNow.ToString("o"));
+        report.AppendLine("助手产品版本: 0.4.1");
+        report.AppendLine("助手文件版本: "+FileVersionInfo.GetVersionInfo(Application.ExecutablePath).FileVersion);
+        AppendDesktopIdentity(report);
+        report.AppendLine("GPU 调度与捕获观察（仅当前助手收到的服务日志，无显存趋势采样）：");
         string gpu=GpuEvidenceSummary();
-        v1.AppendLine(string.IsNullOrWhiteSpace(gpu)?"无观察；不能判定优先级、显卡或显存正常。":gpu);
-        v1.AppendLine("FHC01 是游戏报告的 GPU 崩溃；不能仅凭它认定显存耗尽或硬件损坏。Using priority 仅表示请求，具体失败以记录为准。");
-        v1.AppendLine(ReadForzaGpuReports(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"ForzaHorizon6")));
-        v1.AppendLine("局域网规则: "+(CheckLan()?"匹配":"未确认匹配，请在助手完成局域网准备"));
-        InkJointConnection.AppendReport(v1,Paths.Root,DateTime.UtcNow);
+        report.AppendLine(string.IsNullOrWhiteSpace(gpu)?"无观察；不能判定优先级、显卡或显存正常。":gpu);
+        report.AppendLine("FHC01 是游戏报告的 GPU 崩溃；不能仅凭它认定显存耗尽或硬件损坏。Using priority 仅表示请求，具体失败以记录为准。");
+        report.AppendLine(ReadForzaGpuReports(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"ForzaHorizon6")));
+        report.AppendLine("局域网规则: "+(CheckLan()?"匹配":"未确认匹配，请在助手完成局域网准备"));
+        InkJointConnection.AppendReport(report,Paths.Root,DateTime.UtcNow);
         foreach(Process gameProcess in Process.GetProcessesByName("forzahorizon6"))
         {
             string actualGamePath=Engine.Exe(gameProcess);
-            v1.AppendLine("游戏进程: "+gameProcess.Id+"；运行位置: "+actualGamePath);
+            report.AppendLine("游戏进程: "+gameProcess.Id+"；运行位置: "+actualGamePath);
             try{
                 GameSetup.StoreProcessIdentity processIdentity=GameSetup.StoreGame.ReadProcessIdentity(gameProcess.Id);
                 GameSetup.StoreInstallation actualStore=GameSetup.StoreGame.FromProcessIdentity(processIdentity);
-                if(actualStore!=null)AppendStoreIdentity(v1,actualStore,processIdentity.Path);
-                else v1.AppendLine("游戏版本: "+FileVersionInfo.GetVersionInfo(actualGamePath).FileVersion+"；进程无商店包身份");
-            }catch(Exception e){v1.AppendLine("游戏身份检查未完成: "+e.Message);}
+                if(actualStore!=null)AppendStoreIdentity(report,actualStore,processIdentity.Path);
+                else report.AppendLine("游戏版本: "+FileVersionInfo.GetVersionInfo(actualGamePath).FileVersion+"；进程无商店包身份");
+            }catch(Exception e){report.AppendLine("游戏身份检查未完成: "+e.Message);}
             try{
                 string actualDxgi=Path.Combine(Path.GetDirectoryName(actualGamePath),"dxgi.dll");
-                v1.AppendLine("实际目录模块: "+PathEvidence(actualDxgi));
-                v1.AppendLine("游戏目录模块 SHA256: "+(File.Exists(actualDxgi)?Hash(actualDxgi):"不存在"));
-                v1.AppendLine("期望模块 SHA256: AF194DF35A92BE8A58D5E78EC6629242808154E9C63F92C35E49CBDE1940D3E6");
+                report.AppendLine("实际目录模块: "+PathEvidence(actualDxgi));
+                report.AppendLine("游戏目录模块 SHA256: "+(File.Exists(actualDxgi)?Hash(actualDxgi):"不存在"));
+                report.AppendLine("期望模块 SHA256: "+HookHash);
                 string version=Path.Combine(Path.GetDirectoryName(actualGamePath),"version.dll");
-                v1.AppendLine("车尾模块路径: "+PathEvidence(version));
-                v1.AppendLine("车尾模块 SHA256: "+(File.Exists(version)?Hash(version):"不存在；退出游戏后在地平线6的 Steam 接入中安装"));
-                v1.AppendLine("本版车尾模块期望 SHA256: 198360935AF20B443AF07FCD66779E49726BC3F48621830EBDD2327CA22A15E4；适配范围：已验证 Steam 最远车尾");
-                v1.AppendLine("以上为磁盘文件检查，不代表进程实际已加载或接管镜头。");
-            }catch{v1.AppendLine("实际目录模块检查失败，尚未确认模块。");}
+                report.AppendLine("车尾模块路径: "+PathEvidence(version));
+                report.AppendLine("车尾模块 SHA256: "+(File.Exists(version)?Hash(version):"不存在；退出游戏后在地平线6的 Steam 接入中安装"));
+                report.AppendLine("本版车尾模块期望 SHA256: 198360935AF20B443AF07FCD66779E49726BC3F48621830EBDD2327CA22A15E4；适配范围：已验证 Steam 最远车尾");
+                report.AppendLine("以上为磁盘文件检查，不代表进程实际已加载或接管镜头。");
+            }catch{report.AppendLine("实际目录模块检查失败，尚未确认模块。");}
             try{
                 foreach(ProcessModule module in gameProcess.Modules)using(module)
                     if(String.Equals(module.ModuleName,"dxgi.dll",StringComparison.OrdinalIgnoreCase)||
                        String.Equals(module.ModuleName,"d3d12.dll",StringComparison.OrdinalIgnoreCase)||
                        String.Equals(module.ModuleName,"version.dll",StringComparison.OrdinalIgnoreCase))
-                        v1.AppendLine("已加载模块路径（不代表镜头接管）: "+module.FileName);
-            }catch(Exception e){v1.AppendLine("游戏已加载模块查询未完成: "+e.GetType().Name);}
+                        report.AppendLine("已加载模块路径（不代表镜头接管）: "+module.FileName);
+            }catch(Exception e){report.AppendLine("游戏已加载模块查询未完成: "+e.GetType().Name);}
             finally{gameProcess.Dispose();}
         }
         string receiverPath=Path.Combine(Paths.Root,"state\\ink-peer-report-latest.json");
         if(File.Exists(receiverPath)&&new FileInfo(receiverPath).Length<=32768)
-            v1.AppendLine("最近手机请求的电脑快照（按connectionID与时间匹配，不一定是当前连接）：\r\n"+File.ReadAllText(receiverPath));
+            report.AppendLine("最近手机请求的电脑快照（按connectionID与时间匹配，不一定是当前连接）：\r\n"+File.ReadAllText(receiverPath));
         lock(ReportGate)
         {
-            v1.AppendLine("本次助手运行的最近状态:");
-            foreach(string e in Events)v1.AppendLine(e);
+            report.AppendLine("本次助手运行的最近状态:");
+            foreach(string e in Events)report.AppendLine(e);
         }
         try
         {
             bool udpListening=IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(x=>x.Port==9000);
-            v1.AppendLine("姿态端口9000监听: "+udpListening+"（不代表进程身份或镜头已就绪）");
-        }catch{v1.AppendLine("姿态端口: 检查失败");}
+            report.AppendLine("姿态端口9000监听: "+udpListening+"（不代表进程身份或镜头已就绪）");
+        }catch{report.AppendLine("姿态端口: 检查失败");}
         string installFile=Path.Combine(Paths.Root,"state\\camera-install.json");
         string adapter=Path.Combine(Paths.Root,"state\\ink-camera-adapter-latest.json");
         if(File.Exists(adapter)&&new FileInfo(adapter).Length<=32768)
-            v1.AppendLine("最近镜头适配检查（按PID和时间与当前游戏核对；不是跟随成功证明）:\r\n"+File.ReadAllText(adapter));
-        else v1.AppendLine("镜头适配检查：没有记录，请确认使用本次配套电脑助手并启动游戏。");
+            report.AppendLine("最近镜头适配检查（按PID和时间与当前游戏核对；不是跟随成功证明）:\r\n"+File.ReadAllText(adapter));
+        else report.AppendLine("镜头适配检查：没有记录，请确认使用本次配套电脑助手并启动游戏。");
         if(File.Exists(installFile)&&new FileInfo(installFile).Length<=32768)
-            v1.AppendLine("最近安装结果（可能不是本次连接）:\r\n"+File.ReadAllText(installFile));
-        else v1.AppendLine("最近安装结果: 无记录，请先完成游戏接入。旧版本没有记录不等于安装失败。");
-        return v1.ToString();
+            report.AppendLine("最近安装结果（可能不是本次连接）:\r\n"+File.ReadAllText(installFile));
+        else report.AppendLine("最近安装结果: 无记录，请先完成游戏接入。旧版本没有记录不等于安装失败。");
+        return report.ToString();
     }
 
     internal static int Preflight()
