@@ -80,8 +80,8 @@ internal static class InkBoxControls
     private static XmlDocument Xml(string text)
     {
         XmlDocument document = new XmlDocument { XmlResolver = null };
-        using (StringReader text_reader = new StringReader(text))
-        using (XmlReader reader = XmlReader.Create(text_reader, new XmlReaderSettings
+        using (StringReader textReader = new StringReader(text))
+        using (XmlReader reader = XmlReader.Create(textReader, new XmlReaderSettings
         {
             DtdProcessing = DtdProcessing.Prohibit,
             XmlResolver = null,
@@ -146,8 +146,8 @@ internal static class InkBoxControls
                 }
             }
 
-            string base_path = Path.Combine(local, "ForzaHorizon6");
-            string[] selections = Directory.GetDirectories(Path.Combine(base_path, "LocalStorage_Shared"), "InputTranslationManager_*");
+            string basePath = Path.Combine(local, "ForzaHorizon6");
+            string[] selections = Directory.GetDirectories(Path.Combine(basePath, "LocalStorage_Shared"), "InputTranslationManager_*");
             if (selections.Length == 0)
             {
                 return false;
@@ -162,10 +162,10 @@ internal static class InkBoxControls
                     return false;
                 }
                 string account = new DirectoryInfo(selection).Name.Substring("InputTranslationManager_".Length);
-                string location = File.ReadAllText(Path.Combine(base_path, "SaveFolderMetadata_" + account,
+                string location = File.ReadAllText(Path.Combine(basePath, "SaveFolderMetadata_" + account,
                     "LastSaveFolderLocation")).Trim('\0', '\r', '\n', ' ', '\uFEFF');
-                string save_path = Path.Combine(location, new DirectoryInfo(selection).Name, "Profiles");
-                XmlDocument saved = Xml(File.ReadAllText(save_path));
+                string savePath = Path.Combine(location, new DirectoryInfo(selection).Name, "Profiles");
+                XmlDocument saved = Xml(File.ReadAllText(savePath));
                 if (!profiles.Concat(new[] { saved })
                     .Any(d => d.SelectNodes("//KeyboardProfile").Cast<XmlNode>()
                         .Any(n => n.Attributes["Id"] != null

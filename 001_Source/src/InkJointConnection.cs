@@ -84,7 +84,7 @@ internal static class InkJointConnection
         try {
             string raw = ReadRaw(root, false); if (string.IsNullOrEmpty(raw)) return result;
             JavaScriptSerializer s = new JavaScriptSerializer { MaxJsonLength = MaximumDocumentBytes, RecursionLimit = 12 };
-            Dictionary<string, object> root2 = Map(s.DeserializeObject(raw)); object rawList; if (Number(root2, "schema") != 1 || !root2.TryGetValue("recent", out rawList)) return result;
+            Dictionary<string, object> document = Map(s.DeserializeObject(raw)); object rawList; if (Number(document, "schema") != 1 || !document.TryGetValue("recent", out rawList)) return result;
             object[] list = rawList as object[]; if (list == null) return result;
             for (int i = Math.Max(0, list.Length - 24); i < list.Length; i++) {
                 try

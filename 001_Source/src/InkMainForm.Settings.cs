@@ -147,7 +147,7 @@ internal sealed partial class InkMainForm:Form{
             CameraRemoval.RequireGameStopped();
             InkHelper.CheckPending();
             string helper=Path.Combine(Paths.Root,@"maintenance\INK-Maintenance.exe");
-            var manifest=(Dictionary<string,object>)new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(File.ReadAllText(Path.Combine(Paths.Root,"manifest.json")));
+            var manifest=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(File.ReadAllText(Path.Combine(Paths.Root,"manifest.json")));
             string expected=null;foreach(Dictionary<string,object> f in (System.Collections.IEnumerable)manifest["files"])if(Convert.ToString(f["path"])=="maintenance/INK-Maintenance.exe")expected=Convert.ToString(f["sha256"]);
             string hash;using(SHA256 sha=SHA256.Create())using(FileStream stream=File.OpenRead(helper))hash=BitConverter.ToString(sha.ComputeHash(stream)).Replace("-","");
             if(expected==null||!string.Equals(hash,expected,StringComparison.OrdinalIgnoreCase))throw new IOException("卸载组件校验失败，请重新运行完整电脑助手安装包修复。");

@@ -38,8 +38,7 @@ internal sealed partial class InkMainForm : Form
     async System.Threading.Tasks.Task<bool> ConnectAsync()
     {
         if (UsbSelected) return await PrepareUsbNetwork();
-        var lanReady = await System.Threading.Tasks.Task.Run(() => PortableRuntime.CheckLan());
-        lanAllowed = lanReady;
+        lanAllowed = await System.Threading.Tasks.Task.Run(() => PortableRuntime.CheckLan());
         if (!lanAllowed)
         {
             TextIfChanged(detail, "请在 Windows 提示中允许 INK 配置局域网；确认后会自动继续。取消后可稍后重试。");
