@@ -221,7 +221,7 @@ static class InkPcSupport
 	{
 		Dictionary<string, object> computer = new Dictionary<string, object>
 		{ { "phase", phase }, { "problem", Redact(title) }, { "details", Redact(details) }, { "gpu_compatibility", InkGpuCompatibility.Read(root) }, { "os_version", Environment.OSVersion.Version.ToString() } };
-		Dictionary<string, object> report = new Dictionary<string, object> { { "schema", 1 }, { "source", "pc" }, { "product", "INK.Desktop.Windows" }, { "created_at", DateTime.UtcNow.ToString("o") }, { "versions", new { pc = InkOnlineUiVersion() } }, { "computer", computer } };
+		Dictionary<string, object> report = new Dictionary<string, object> { { "schema", 1 }, { "source", "pc" }, { "product", InkOnlineClient.Product }, { "created_at", DateTime.UtcNow.ToString("o") }, { "versions", new { pc = InkOnlineUiVersion() } }, { "computer", computer } };
 		try { string mf = Path.Combine(root, "manifest.json"); if (new FileInfo(mf).Length <= 1048576) { Dictionary<string, object> m = InkOnlineClient.Decode(File.ReadAllBytes(mf)); Dictionary<string, object> build = new Dictionary<string, object>(); foreach (string k in new[] { "channel", "desktopSequence", "desktopRevision", "ownerBuild", "featureBaseline", "builtAt" }) { object v; if (m.TryGetValue(k, out v)) build[k] = Redact(Convert.ToString(v), 96); } computer["desktop_build"] = build; } } catch { }
 		InkJointConnection.Observation observation = InkJointConnection.Read(root, false) ?? InkJointConnection.Read(root, true);
 		if (observation != null) report["phone"] = new { phase = observation.Phase, stage = observation.Stage, state = observation.State, error = observation.Error, code = observation.Code, video = observation.Video, camera = observation.Camera, tracking = observation.Tracking, received_at = observation.Received.ToString("o"), fresh = observation.Fresh(DateTime.UtcNow), health = observation.Health };
@@ -259,7 +259,7 @@ static class InkPcSupport
 			string candidate = Path.GetFileNameWithoutExtension(item.Name);
 			if (!System.Text.RegularExpressions.Regex.IsMatch(candidate, "\\A[0-9a-f]{32}\\z") || (item.Attributes & FileAttributes.ReparsePoint) != 0) continue;
 			byte[] value = ProtectedStore.Read(item.FullName, 400000); Dictionary<string, object> report = InkOnlineClient.Decode(value);
-			if (InkOnlineClient.Text(report, "source") == "pc" && InkOnlineClient.Text(report, "product") == "INK.Desktop.Windows") { id = candidate; data = value; return true; }
+			if (InkOnlineClient.Text(report, "source") == "pc" && InkOnlineClient.Text(report, "product") == InkOnlineClient.Product) { id = candidate; data = value; return true; }
 		}
 		return false;
 	}

@@ -36,7 +36,7 @@ static class InkSupportLocal
         }
         var root = InkOnlineClient.Decode(data);
         if (InkOnlineClient.Text(root, "source") != "pc" ||
-            InkOnlineClient.Text(root, "product") != "INK.Desktop.Windows" ||
+            InkOnlineClient.Text(root, "product") != InkOnlineClient.Product ||
             !root.ContainsKey("computer"))
         {
             throw new InvalidDataException("诊断摘要类型无效。");

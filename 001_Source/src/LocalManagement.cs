@@ -241,7 +241,7 @@ sealed class LocalManagement
                 if (!File.Exists(manifest) || !PlainRecoveryPath(manifest) || new FileInfo(manifest).Length > 128 * 1024) return false;
                 Dictionary<string, object> value = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(manifest));
                 object product;
-                if (value == null || !value.TryGetValue("productId", out product) || Convert.ToString(product) != "INK.Desktop.Windows") return false;
+                if (value == null || !value.TryGetValue("productId", out product) || Convert.ToString(product) != InkOnlineClient.Product) return false;
             }
             string candidateCertificate = Path.Combine(directory, "stream\\config\\credentials\\cacert.pem");
             if (!File.Exists(candidateCertificate) || !PlainRecoveryPath(candidateCertificate) || new FileInfo(candidateCertificate).Length > 64 * 1024) return false;

@@ -36,7 +36,7 @@ internal static class LegacyInstallation {
     }
 
     internal static long RegisteredSequence(string path) {
-        using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\INKDesktop")) {
+        using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Maintenance.Key)) {
             if (key == null || Convert.ToString(key.GetValue("ProductId")) != "INK.Desktop.Windows") return 0;
             string location = key.GetValue("InstallLocation") as string;
             if (string.IsNullOrEmpty(location) || !string.Equals(InstallPaths.ResolveDirectory(location, true), path, StringComparison.OrdinalIgnoreCase)) return 0;
