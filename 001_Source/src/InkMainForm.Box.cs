@@ -367,7 +367,7 @@ internal sealed partial class InkMainForm : Form {
         }));
     }
     private void UpdatePhotoScopeNotice() {
-        photoScopeNotice.Text = InkACDevelopment.Selected ? "AC \u624b\u673a\u6444\u5f71\u548c\u5934\u77c4\u5747\u9700\u9ad8\u7ea7\u6743\u76ca\u3002\n\u514d\u8d39\u7528\u6237\u53ef\u4f7f\u7528 FH6 \u7b2c\u4e00\u4eba\u79f0\u8fd0\u955c\u62cd\u6444\u3001\u6a2a\u5c4f\u684c\u9762\u3002" : FreePhotoScope;
+        photoScopeNotice.Text = InkACDevelopment.Selected ? "AC \u624b\u673a\u6444\u5f71\u548c\u5934\u7784\u5747\u9700\u9ad8\u7ea7\u6743\u76ca\u3002\n\u514d\u8d39\u7528\u6237\u53ef\u4f7f\u7528 FH6 \u7b2c\u4e00\u4eba\u79f0\u8fd0\u955c\u62cd\u6444\u3001\u6a2a\u5c4f\u684c\u9762\u3002" : FreePhotoScope;
         photoScopeNotice.Visible = onlineKnownStatus != "active" && HeadEntryState() != "ready" && workspace == "game" && !desktopOnly && !headTracking && !boxMode && !droneMode;
         workspaceSubtitle.Visible = !photoScopeNotice.Visible;
     }
