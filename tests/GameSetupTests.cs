@@ -34,6 +34,10 @@ public class GameSetupTests
                 Assert.Equal(Path.Combine(second, "steamapps", "common", "Forza Horizon 6", "forzahorizon6.exe"), game.Executable);
                 Assert.Contains("1234", game.ToString());
                 Assert.Equal(new[] { steam, second }, SteamGame.Libraries(steam));
+                // The registry may write the Steam folder another way than its library list; each game is listed once.
+                Library(steam, "99");
+                key.SetValue("SteamPath", steam + Path.DirectorySeparatorChar + ".");
+                Assert.Equal(2, SteamGame.Discover().Games.Length);
             }
             finally { if (previous == null) key.DeleteValue("SteamPath"); else key.SetValue("SteamPath", previous); }
         }

@@ -2,6 +2,7 @@ extern alias setup;
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -38,10 +39,31 @@ public class UpdateFlowTests : IClassFixture<OnlineStubFixture>
             Assert.False(form.RequireCurrentVersion());
             Form dialog = Application.OpenForms.Cast<Form>().Single(f => f.Text == "INK 更新");
             Assert.Contains(Dialogs.All(dialog), c => c.Text == "确定更新");
+            // Exit is refused while a connection is being prepared; the update can still be taken afterwards.
+            object flow = typeof(InkMainForm).GetField("connectionFlow", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+            PropertyInfo active = typeof(InkConnectionFlow).GetProperty("Active", BindingFlags.Instance | BindingFlags.NonPublic);
+            active.SetValue(flow, true);
+            Button("退出 INK", dialog).PerformClick();
+            Dialogs.Pump(1000);
+            active.SetValue(flow, false);
+            InkHelper.CancelRequested = false;
+            Assert.DoesNotContain(Dialogs.All(dialog), c => c.Text == "正在退出 INK…");
+            Check(form);
+            Button("确定更新", dialog).PerformClick();
+            active.SetValue(flow, true);
+            string busy = "更新尚未完成，请完成当前操作后重试；更新包只有校验通过后才会安装。";
+            Dialogs.Pump(10000, () => Dialogs.All(dialog).Any(c => c.Text == busy));
+            active.SetValue(flow, false);
+            Assert.Contains(Dialogs.All(dialog), c => c.Text == busy);
             Assert.False(Dialogs.ClosingCancelled(dialog, CloseReason.WindowsShutDown));
             dialog.Dispose();
             online.Stub.Publish(null, 0, null);
         }
+    }
+
+    private static InkButton Button(string text, Form dialog)
+    {
+        return Dialogs.All(dialog).OfType<InkButton>().Single(button => button.Text == text);
     }
 
     [Fact]

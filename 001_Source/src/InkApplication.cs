@@ -185,7 +185,7 @@ internal sealed class MainForm : Form
 
     private async Task Exit()
     {
-        if (busy) return;
+        while (busy) await Task.Delay(50);
         timer.Stop();
         await Work(() => engine.Shutdown(false));
         quit = true;

@@ -23,7 +23,7 @@ internal sealed partial class InkMainForm : Form
             var deadline = DateTime.UtcNow.AddSeconds(35);
             while (!System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(x => x.Port == 47990))
             {
-                if (DateTime.UtcNow >= deadline || Engine.FindExact(Paths.Stream) == null)
+                if (DateTime.UtcNow >= deadline || !Engine.Running(Paths.Stream))
                     throw new IOException("[LOCAL_START_TIMEOUT] 本机连接服务启动超时，请点检查并重连；仍失败时保存连接检查报告。");
                 Thread.Sleep(250);
             }
@@ -235,6 +235,7 @@ internal sealed partial class InkMainForm : Form
             state.Text = "正在退出 INK…";
             await owner.Exit(null);
             if (owner.quit && !dialog.IsDisposed) dialog.Close();
+            else if (!dialog.IsDisposed) { cancel = CancellationTokenSource.CreateLinkedTokenSource(owner.onlineLifetime.Token); present(); }
         }
 
         internal void DialogClosing(object s, FormClosingEventArgs e)

@@ -101,9 +101,10 @@ internal sealed class InkOnlineCoordinator
 	}
 	internal async Task<Dictionary<string, object>> Activate(string code, CancellationToken cancel)
 	{
-		activating = true; if (passive != null) passive.Cancel();
+		activating = true;
 		try
 		{
+			if (passive != null) passive.Cancel();
 			await serial.WaitAsync(cancel);
 			try
 			{

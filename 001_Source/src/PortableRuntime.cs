@@ -189,11 +189,12 @@ internal static class PortableRuntime {
             }
         });}catch(Exception scanException)
         {PortableRuntime.RecordConnectionEvent("PORT_SCAN_ABORTED",scanException.GetType().Name);if(ask!=null)throw;MessageBox.Show(scanException.Message,"INK 连接检查");return false;}
-        int[] pids=localPids.Concat(Process.GetProcessesByName("sunshine").Select(p=>p.Id)).Distinct().ToArray();
+        int[] pids=localPids.Concat(Process.GetProcessesByName("sunshine").Select(p=>{using(p)return p.Id;})).Distinct().ToArray();
         foreach(int pid in pids)
         {
             Process candidate=null;string path=null;string name=null;
             try{candidate=Process.GetProcessById(pid);}catch(ArgumentException){continue;}
+            using(candidate){
             path=Engine.Exe(candidate);
             string installRoot=Paths.Root+"\\";
             if(!string.IsNullOrEmpty(path)&&path.StartsWith(installRoot,StringComparison.OrdinalIgnoreCase))continue;
@@ -217,6 +218,7 @@ internal static class PortableRuntime {
                 PortableRuntime.RecordConnectionEvent("STREAM_SWITCH","exit="+r);
                 if(r!=0)throw new IOException("[CONFLICT_STOP_FAILED] 没能暂时关闭 "+name+"。请在该软件中退出连接服务后再继续。未卸载或更改其开机设置。");
             }catch(Exception ex){if(ask!=null)throw;MessageBox.Show(ex.Message,"串流切换未完成");return false;}
+            }
         }
         try{
             using(Process check=Process.Start(new ProcessStartInfo(Paths.PowerShell,PortScanArguments(Path.Combine(Paths.Root,"scripts\\find_connection_conflicts.ps1"),true)){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true}))
@@ -319,7 +321,7 @@ internal static class PortableRuntime {
             wanted+=" --box-access-device "+dev.DeviceId;
         Process bridge=Engine.FindExact(Paths.Bridge);
         bool portReady=IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(x=>x.Port==9000);
-        if(bridge!=null)
+        if(bridge!=null)using(bridge)
         {
             string commandLine="";
             using(ManagementObjectSearcher searcher=new ManagementObjectSearcher("SELECT CommandLine FROM Win32_Process WHERE ProcessId="+bridge.Id))
